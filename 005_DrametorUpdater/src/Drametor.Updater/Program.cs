@@ -1,0 +1,15 @@
+using Drametor.Updates;
+
+namespace Drametor.Updater;
+
+static class Program
+{
+    [STAThread]
+    static void Main(string[] args)
+    {
+        ApplicationConfiguration.Initialize();
+        Application.Run(args.Length > 0 && args[0] == "--uninstall"
+            ? new UninstallForm(args)
+            : new UpdateForm(args));
+    }
+}
