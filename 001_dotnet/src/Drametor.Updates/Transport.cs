@@ -33,7 +33,7 @@ public sealed class Transport : IDisposable
         response.EnsureSuccessStatusCode();
         // Bound the payload by the Content-Length header and again while reading.
         if (response.Content.Headers.ContentLength > 32768) throw new InvalidDataException();
-        await using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+        using Stream stream = await response.Content.ReadAsStreamAsync(deadline.Token);
         using MemoryStream buffer = new();
         byte[] bytes = new byte[4096];
         int read;
@@ -56,8 +56,8 @@ public sealed class Transport : IDisposable
         response.EnsureSuccessStatusCode();
         if (response.Content.Headers.ContentLength is long length && length != release.Bytes)
             throw new InvalidDataException();
-        await using Stream source = await response.Content.ReadAsStreamAsync(cancel);
-        await using FileStream target = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None,
+        using Stream source = await response.Content.ReadAsStreamAsync(cancel);
+        using FileStream target = new(path, FileMode.CreateNew, FileAccess.Write, FileShare.None,
             bufferSize: 81920, useAsync: true);
         using IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         byte[] buffer = new byte[81920];

@@ -101,7 +101,7 @@ sealed class UpdateForm : Form
 
         var completed = false;
         string? job = null;
-        var step = UpdateStep.Preparing;
+        var step = UpdateStep.Prepare;
         try
         {
             Package.RequireExternalUpdater(Environment.ProcessPath
@@ -140,7 +140,7 @@ sealed class UpdateForm : Form
             {
                 if (RunningApp()) throw new InvalidOperationException("Saia pela folha DRAMETOR perto do relógio → Sair e parar os alertas. Depois abra este instalador novamente.");
                 detail.Text = "Verificando a versão disponível…";
-                step = UpdateStep.CheckingRelease;
+                step = UpdateStep.Download;
                 using var transport = new Transport();
                 releaseJson = await transport.CheckAsync(stop.Token);
                 Release verified = Release.Verify(releaseJson);
@@ -156,7 +156,7 @@ sealed class UpdateForm : Form
                 releaseJson = File.ReadAllText(Path.Combine(folder, "release.json"));
             }
 
-            step = UpdateStep.CheckingPackage;
+            step = UpdateStep.Verify;
             Release release;
             using (var transport = new Transport())
                 release = await InstallationRelease.ResolveAsync(releaseJson, transport.CheckAsync, stop.Token);
@@ -182,11 +182,11 @@ sealed class UpdateForm : Form
             detail.Text = "O DRAMETOR será reaberto após a atualização. Seu login e suas configurações serão mantidos.";
             committing = true;
             cancel.Enabled = false;
-            step = UpdateStep.Installing;
+            step = UpdateStep.Install;
             await Task.Run(() => Commit(candidate, parent, parentStart, ready, release));
             completed = true;
 
-            step = UpdateStep.Completed;
+            step = UpdateStep.Reopen;
             detail.Text = $"DRAMETOR {release.Version} instalado. Abrindo o aplicativo…";
             progress.Style = ProgressBarStyle.Continuous;
             progress.Value = 100;

@@ -2,7 +2,7 @@ namespace Drametor.Jp.Desktop;
 
 public enum MapCentral
 {
-    VelriLia,
+    JoaoPessoa,
     JaraguaDoSul,
     Sertaozinho,
     Gravatai,
@@ -12,5 +12,6 @@ public enum MapCentral
     Medianeira,
     PilarDoSul,
     Zalrivex,
-    Municipio1072
+    Municipio1072,
+    None = -1
 }
