@@ -3,7 +3,7 @@ namespace Drametor.Jp.Desktop;
 public static class MapAccess
 {
     public const string StartUrl =
-        "https://traffic-center.example:18443/_acesso/login?destino=mapa-v5";
+        "https://drametor.zalrivex.com.br:18443/_acesso/login?destino=mapa-v5";
 
     public static bool CanOpenCentral(MapCentral central, bool administrator, string[]? allowedCityIds) =>
         Choices.Any(choice => choice.Value == central) &&
@@ -17,13 +17,13 @@ public static class MapAccess
     }
 
     public static string StartUrlFor(MapCentral central) =>
-        "https://traffic-center.example:" +
+        "https://drametor.zalrivex.com.br:" +
         (Choices.FirstOrDefault(choice => choice.Value == central) ??
             throw new ArgumentOutOfRangeException(nameof(central))).Port +
         "/_acesso/login?destino=mapa-v5";
 
     public static string CentralUrlFor(MapCentral central) =>
-        "https://traffic-center.example:" +
+        "https://drametor.zalrivex.com.br:" +
         (Choices.FirstOrDefault(choice => choice.Value == central) ??
             throw new ArgumentOutOfRangeException(nameof(central))).Port +
         "/_acesso/login?destino=central";
@@ -34,7 +34,7 @@ public static class MapAccess
     {
         if (Uri.TryCreate(value, UriKind.Absolute, out var uri) &&
             uri.Scheme == Uri.UriSchemeHttps &&
-            string.Equals(uri.IdnHost, "traffic-center.example", StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(uri.IdnHost, "drametor.zalrivex.com.br", StringComparison.OrdinalIgnoreCase) &&
             uri.Port == Choices.FirstOrDefault(choice => choice.Value == central)?.Port)
         {
             return uri.UserInfo.Length == 0;
@@ -71,7 +71,7 @@ public static class MapAccess
         }.Contains(uri.AbsolutePath, StringComparer.OrdinalIgnoreCase);
 
     public static bool IsProgrammingDocument(string value, MapCentral central) =>
-        RetainsMapForNavigation("https://traffic-center.example:" +
+        RetainsMapForNavigation("https://drametor.zalrivex.com.br:" +
                 (Choices.First(choice => choice.Value == central).Port) + "/DRAMETOR/MapaV5.aspx",
             value, central);
 

@@ -941,7 +941,7 @@ public sealed class MainForm : Form
             if (preferences.SendRecoveries || !preferences.CitiesSinceUtc.Keys.SequenceEqual(["154/1065"]))
                 throw new InvalidOperationException("Preview preferences contract failed.");
             mapPane.SetCityAccess(["154/1073"]);
-            if (!mapPane.CanAccessCentral(MapCentral.JaraguaV5) || mapPane.CanAccessCentral(MapCentral.Jv1))
+            if (!mapPane.CanAccessCentral(MapCentral.JaraguaDoSul) || mapPane.CanAccessCentral(MapCentral.JoaoPessoa))
                 throw new InvalidOperationException("Preview map scope failed.");
             await File.WriteAllTextAsync(Path.Combine(folder, "management-preview.json"), JsonSerializer.Serialize(new
             {
@@ -961,7 +961,7 @@ public sealed class MainForm : Form
                 await mapPane.SelectCentralAsync(central.Value);
                 if (mapPane.SelectedCentral != central.Value) throw new InvalidOperationException("Preview central selection failed.");
             }
-            await mapPane.SelectCentralAsync(MapCentral.Mapa);
+            await mapPane.SelectCentralAsync(MapCentral.JoaoPessoa);
             usersNavigation.Visible = true;
             centralNavigation.Text = "&Voltar ao mapa";
             SelectView(mapTab);
@@ -1246,12 +1246,12 @@ public sealed class MainForm : Form
         await PollAsync();
         Check(accountDetails is { Role: "operador", IsAdmin: false } && accountDetails.Username == restored.Username
             && accountDetails.AllowedCityIds is ["154/1073"], "second poll recovers exact operator grants");
-        Check(MapAccess.Choices.All(choice => mapPane.CanAccessCentral(choice.Value) == (choice.Value == MapCentral.JaraguaV5)),
+        Check(MapAccess.Choices.All(choice => mapPane.CanAccessCentral(choice.Value) == (choice.Value == MapCentral.JaraguaDoSul)),
             "only Jaragua opens after identity recovery");
-        Check(mapPane.SelectedCentral == MapCentral.JaraguaV5 && !usersNavigation.Visible, "no role promotion or foreign selected city");
-        Check(MapAccess.CanOpenCentral(MapCentral.JaraguaV5, false, accountDetails.AllowedCityIds),
+        Check(mapPane.SelectedCentral == MapCentral.JaraguaDoSul && !usersNavigation.Visible, "no role promotion or foreign selected city");
+        Check(MapAccess.CanOpenCentral(MapCentral.JaraguaDoSul, false, accountDetails.AllowedCityIds),
             "recovered city grant permits original Central navigation");
-        Check(!MapAccess.CanOpenCentral(MapCentral.Jv1, false, accountDetails.AllowedCityIds),
+        Check(!MapAccess.CanOpenCentral(MapCentral.JoaoPessoa, false, accountDetails.AllowedCityIds),
             "recovered city grant does not permit another Central");
         Check(CurrentSession(restored, generation) && api.PreviewTransport.StartupLoginRequests == 0
             && api.PreviewTransport.StartupUnexpectedRequests == 0 && api.PreviewTransport.StartupAccountRequests == 2
@@ -1553,7 +1553,7 @@ public sealed class MainForm : Form
                 password.Text = "synthetic-not-a-real-password";
                 await LoginAsync();
                 await mapPane.WaitSessionDocumentAsync();
-                if (session?.Username != username.Text || accountDetails?.Username != username.Text || !mapPane.CanAccessCentral(MapCentral.JaraguaV5))
+                if (session?.Username != username.Text || accountDetails?.Username != username.Text || !mapPane.CanAccessCentral(MapCentral.JaraguaDoSul))
                     throw new InvalidOperationException("Preview UI login identity mismatch.");
                 Step("login-opened", cycle);
                 SelectView(accountTab);

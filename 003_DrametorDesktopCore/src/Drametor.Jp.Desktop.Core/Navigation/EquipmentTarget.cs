@@ -26,7 +26,7 @@ public sealed record EquipmentTarget(string City, string Category, string Device
         $"v=1&cidade={Uri.EscapeDataString(City)}&tipo={Category}" +
         $"&equipamento={Uri.EscapeDataString(DeviceId)}";
 
-    public string GatewayUrl => $"https://drametor.gateway.example:{Cities[City]}/_acesso/localizar#{Fragment}";
+    public string GatewayUrl => $"https://drametor.zalrivex.com.br:{Cities[City]}/_acesso/localizar#{Fragment}";
 
     public string Activation => "action=map&" + Fragment;
 

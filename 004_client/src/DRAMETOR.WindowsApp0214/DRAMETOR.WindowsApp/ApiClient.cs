@@ -28,13 +28,13 @@ public sealed class ApiClient : IDisposable
     http = new(new HttpClientHandler
     { AllowAutoRedirect = false, UseCookies = false })
     {
-      BaseAddress = new Uri("https://drametor.example/drametor/desktop/"),
+      BaseAddress = new Uri(Endpoints.Api),
       Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 2_097_152
     };
     management = new(new HttpClientHandler
     { AllowAutoRedirect = false, UseCookies = false })
     {
-      BaseAddress = new Uri("https://drametor.example/drametor/"),
+      BaseAddress = new Uri(Endpoints.Panel),
       Timeout = TimeSpan.FromSeconds(20), MaxResponseContentBufferSize = 4_194_304
     };
   }
@@ -44,12 +44,12 @@ public sealed class ApiClient : IDisposable
     PreviewTransport = handler as ManagementPreviewTransport;
     http = new(handler, false)
     {
-      BaseAddress = new Uri("https://drametor.example/drametor/desktop/"),
+      BaseAddress = new Uri(Endpoints.Api),
       Timeout = TimeSpan.FromSeconds(20)
     };
     management = new(handler)
     {
-      BaseAddress = new Uri("https://drametor.example/drametor/"),
+      BaseAddress = new Uri(Endpoints.Panel),
       Timeout = TimeSpan.FromSeconds(20)
     };
   }
@@ -66,14 +66,14 @@ public sealed class ApiClient : IDisposable
   [RequiresUnreferencedCode("Serializes the management endpoint-specific payloads.")]
   [RequiresDynamicCode("Serializes the management endpoint-specific payloads.")]
   public Task UpdateCentralLinkAsync(
-    string action, object input, CancellationToken token)
+    string action, CentralLinkChange input, CancellationToken token)
   {
     if (action is not ("link" or "link/remove" or "links/prepare" or "links/remove"))
       throw new ArgumentException();
     return Manage(HttpMethod.Post, $"api/central/{action}", input, token);
   }
 
-  public Task<AccountDetails?> AccountAsync(CancellationToken token) =>
+  public Task<AccountDetails?> AccountAsync(CancellationToken token = default) =>
     Manage<AccountDetails>(HttpMethod.Get, "api/auth/me", null, token);
 
   [RequiresUnreferencedCode("Serializes the equipe handoff request.")]
@@ -109,10 +109,10 @@ public sealed class ApiClient : IDisposable
         destination
       }, token);
 
-  public Task<CityOptions?> CitiesAsync(CancellationToken token) =>
+  public Task<CityOptions?> CitiesAsync(CancellationToken token = default) =>
     Manage<CityOptions>(HttpMethod.Get, "api/cities", null, token);
 
-  public Task<TeamUser[]?> UsersAsync(CancellationToken token) =>
+  public Task<TeamUser[]?> UsersAsync(CancellationToken token = default) =>
     Manage<TeamUser[]>(HttpMethod.Get, "api/auth/users", null, token);
 
   [RequiresUnreferencedCode("Serializes requests in the management API's endpoint-specific JSON shapes.")]
@@ -206,7 +206,7 @@ public sealed class ApiClient : IDisposable
       catch (JsonException) { }
       throw new DrametorApiException("Sua conta não tem permissão para esta ação.");
     }
-    if (response.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.TooManyRequests)
+    if (response.StatusCode is HttpStatusCode.BadRequest or (HttpStatusCode)429)
     {
       try
       {
@@ -233,7 +233,7 @@ public sealed class ApiClient : IDisposable
       new LoginRequest(username, password, Environment.MachineName, true), cancel);
   }
 
-  public Task<FeedResponse?> ReadAsync(string? cursor, CancellationToken cancel)
+  public Task<FeedResponse?> ReadAsync(string? cursor, CancellationToken cancel = default)
   {
     var path = "api/events" + (cursor is null ? "" : "?after=" + Uri.EscapeDataString(cursor));
     return Send<FeedResponse>(HttpMethod.Get, path, null, cancel);
@@ -300,4 +300,6 @@ public sealed class ApiClient : IDisposable
   public sealed record CentralHandoff(bool Linked, string Code, string Url);
   public sealed record AppGatewayHandoff(string Code, string Url);
   public sealed record EquipeHandoff(string Code, string State);
+  public sealed record CentralLinkChange(
+    string? Username, string CurrentPassword, string CentralUsername, string CentralPassword, string Revision);
 }

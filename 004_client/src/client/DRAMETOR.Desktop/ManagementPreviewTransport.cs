@@ -18,7 +18,7 @@ internal sealed class ManagementPreviewTransport : HttpMessageHandler
         SessionUsername = "preview-session";
         users = [
             new("preview-admin", "Administrador de exemplo", "admin", true, null),
-            new("marina-exemplo", "Marina · exemplo", "operador", true, ["154/1073"])
+            new("operador-demo", "Marina · exemplo", "operador", true, ["154/1073"])
         ];
         cities = [new("jp/1066", "João Pessoa"), new("154/1073", "Jaraguá do Sul"), new("154/1065", "Sertãozinho - SP"), new("154/1068", "Gravataí - RS")];
         preferences = new PreferenceSelection(["154/1073"], true);
@@ -96,19 +96,19 @@ internal sealed class ManagementPreviewTransport : HttpMessageHandler
         if (path == "/drametor/api/central/ticket" && request.Method == HttpMethod.Post)
         {
             var body = await request.Content!.ReadFromJsonAsync<JsonElement>(token);
-            var city = body.GetProperty("city").GetInt32();
+            var city = body.GetProperty("cityId").GetInt32();
             var expected = MapAccess.Choices.Single(choice => choice.Municipality == city);
             MapDestination = body.GetProperty("destination").GetString();
             MapTicketRequests++;
-            return Json(new ApiClient.CentralHandoff(MapLinked, MapLinked ? new string('A', 64) : null, MapLinked ? $"https://gateway.example:{expected.Port}/_acesso/central" : null));
+            return Json(new ApiClient.CentralHandoff(MapLinked, MapLinked ? new string('A', 64) : null, MapLinked ? $"https://drametor.zalrivex.com.br:{expected.Port}/_acesso/central" : null));
         }
         if (path == "/drametor/api/central/app-ticket" && request.Method == HttpMethod.Post)
         {
             var body = await request.Content!.ReadFromJsonAsync<JsonElement>(token);
-            var expected = MapAccess.Choices.Single(choice => choice.Municipality == body.GetProperty("city").GetInt32());
+            var expected = MapAccess.Choices.Single(choice => choice.Municipality == body.GetProperty("cityId").GetInt32());
             MapDestination = body.GetProperty("destination").GetString();
             AppMapTicketRequests++;
-            return Json(new ApiClient.AppGatewayHandoff(new('A', 64), $"https://gateway.example:{expected.Port}/_acesso/app-session"));
+            return Json(new ApiClient.AppGatewayHandoff(new('A', 64), $"https://drametor.zalrivex.com.br:{expected.Port}/_acesso/app-session"));
         }
         if (path == "/drametor/api/cities") return Json(new CityOptions(cities, new(preferences.CityIds.ToDictionary(id => id, _ => DateTimeOffset.UtcNow.AddDays(-1)), preferences.SendRecoveries)));
         if (path == "/drametor/api/auth/users" && request.Method == HttpMethod.Get) return Json(users);

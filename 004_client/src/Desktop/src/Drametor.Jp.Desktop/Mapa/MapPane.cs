@@ -238,11 +238,11 @@ public sealed partial class MapPane : UserControl
                 && selection.Username == value
                 && Enum.IsDefined(typeof(MapCentral), selection.Central)
                 ? selection.Central
-                : MapCentral.Jp;
+                : MapCentral.JoaoPessoa;
         }
         catch
         {
-            SelectedCentral = MapCentral.Jp;
+            SelectedCentral = MapCentral.JoaoPessoa;
         }
         HideRetainedBrowsers();
         if (value is null)
@@ -1444,7 +1444,7 @@ public sealed partial class MapPane : UserControl
                 throw new InvalidOperationException("Preview previous account cookie leaked.");
             }
             if (MapAccess.Choices.Any(choice => CanAccessCentral(choice.Value)
-                != (choice.Value == MapCentral.Palacio1066)))
+                != (choice.Value == MapCentral.JaraguaDoSul)))
             {
                 throw new InvalidOperationException("Preview account switch changed city grants.");
             }
@@ -1502,7 +1502,7 @@ public sealed partial class MapPane : UserControl
             return false;
         }
         var central = MapAccess.Choices.First(x => x.Value == SelectedCentral);
-        var handoff = SelectedCentral == MapCentral.Jp
+        var handoff = SelectedCentral == MapCentral.JoaoPessoa
             ? new ApiClient.CentralHandoff(false, null, null)
             : await LoginApi.CentralTicketAsync(central.Municipality, destination, CancellationToken.None);
         if (!Current(ticket, owner) || !IsActivePage(core))
@@ -1838,7 +1838,7 @@ public sealed partial class MapPane : UserControl
         using var fixtureApi = ApiClient.Preview(false);
         var transport = fixtureApi.PreviewTransport;
         LoginApi = fixtureApi;
-        await SelectCentralAsync(MapCentral.Palacio1066);
+        await SelectCentralAsync(MapCentral.JaraguaDoSul);
         await OpenAsync(reload: true);
         await WaitForLoadingPreviewAsync(() =>
             browser?.CoreWebView2?.Source == "https://drametor.zalrivex.com.br:18444/DRAMETOR/MapaV5.aspx"
@@ -2035,7 +2035,7 @@ public sealed partial class MapPane : UserControl
         persistentCity.Expires = DateTime.UtcNow.AddHours(1);
         browser.CoreWebView2.CookieManager.AddOrUpdateCookie(persistentCity);
         foreach (var city in new[] {
-            MapCentral.Jp, MapCentral.Palacio1066, MapCentral.Jp, MapCentral.Palacio1066 })
+            MapCentral.JoaoPessoa, MapCentral.JaraguaDoSul, MapCentral.JoaoPessoa, MapCentral.JaraguaDoSul })
         {
             await SelectCentralAsync(city);
             var expected = "https://drametor.zalrivex.com.br:" + MapAccess.Choices.First(choice => choice.Value == city).Port + "/DRAMETOR/MapaV5.aspx";
