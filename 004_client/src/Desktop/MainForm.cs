@@ -10,7 +10,7 @@ using Windows.UI.Notifications;
 
 namespace Drametor.Jp.Desktop;
 
-public sealed class MainForm : Form
+public sealed class MainForm : DpiForm
 {
     private readonly ApiClient api;
     private readonly LocalStore storage;
