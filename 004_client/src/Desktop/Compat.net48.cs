@@ -1,12 +1,18 @@
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Drametor.Jp.Desktop;
 
-/// <summary>TextBox.PlaceholderText, which net48 lacks: the cue banner that Windows draws;
-/// elsewhere (Mono) the text is only kept.</summary>
+/// <summary>The members that net48 lacks and the app calls.</summary>
 static class Compat
 {
+    extension(HttpStatusCode)
+    {
+        public static HttpStatusCode TooManyRequests => (HttpStatusCode)429;
+    }
+
+    // TextBox.PlaceholderText: the cue banner that Windows draws; elsewhere (Mono) the text is only kept.
     private static readonly ConditionalWeakTable<TextBox, string> Placeholders = new();
 
     extension(TextBox box)

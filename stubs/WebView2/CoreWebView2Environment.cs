@@ -1,0 +1,62 @@
+// Stand-in for Microsoft WebView2 (no renderer, no script engine, no network), written for DRAMETOR.
+// The environment only names the user-data folder (whose cookies it keeps) and builds requests and responses.
+using System.Reflection;
+
+namespace Microsoft.Web.WebView2.Core;
+
+public class CoreWebView2Environment
+{
+    private CoreWebView2Environment(string userDataFolder) => UserDataFolder = userDataFolder;
+
+    internal string UserDataFolder { get; }
+
+    public string BrowserVersionString => "0.0.0.0 (stand-in: no renderer)";
+
+    public static async Task<CoreWebView2Environment> CreateAsync(
+        string browserExecutableFolder = null,
+        string userDataFolder = null,
+        CoreWebView2EnvironmentOptions options = null)
+    {
+        var folder = Path.GetFullPath(string.IsNullOrEmpty(userDataFolder) ? DefaultUserDataFolder() : userDataFolder)
+            .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        Directory.CreateDirectory(folder);
+        await Task.Yield();
+        return new CoreWebView2Environment(folder);
+    }
+
+    public CoreWebView2WebResourceResponse CreateWebResourceResponse(
+        Stream Content, int StatusCode, string ReasonPhrase, string Headers) =>
+        new(Content, StatusCode, ReasonPhrase ?? "", HeaderList.Parse(Headers));
+
+    public CoreWebView2WebResourceRequest CreateWebResourceRequest(
+        string uri, string Method, Stream postData, string Headers) =>
+        new(uri, string.IsNullOrEmpty(Method) ? "GET" : Method, postData,
+            new CoreWebView2HttpRequestHeaders(HeaderList.Parse(Headers)));
+
+    // The real runtime's default: "<program>.exe.WebView2" beside the program.
+    private static string DefaultUserDataFolder()
+    {
+        var program = Assembly.GetEntryAssembly()?.GetName().Name ?? "WebView2StandIn";
+        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program + ".exe.WebView2");
+    }
+}
+
+public class CoreWebView2EnvironmentOptions
+{
+    public CoreWebView2EnvironmentOptions(
+        string additionalBrowserArguments = null,
+        string language = null,
+        string targetCompatibleBrowserVersion = null,
+        bool allowSingleSignOnUsingOSPrimaryAccount = false)
+    {
+        AdditionalBrowserArguments = additionalBrowserArguments;
+        Language = language;
+        TargetCompatibleBrowserVersion = targetCompatibleBrowserVersion;
+        AllowSingleSignOnUsingOSPrimaryAccount = allowSingleSignOnUsingOSPrimaryAccount;
+    }
+
+    public string AdditionalBrowserArguments { get; set; }
+    public string Language { get; set; }
+    public string TargetCompatibleBrowserVersion { get; set; }
+    public bool AllowSingleSignOnUsingOSPrimaryAccount { get; set; }
+}
