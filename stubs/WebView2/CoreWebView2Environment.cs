@@ -1,6 +1,5 @@
 // Stand-in for Microsoft WebView2 (no renderer, no script engine, no network), written for DRAMETOR.
 // The environment only names the user-data folder (whose cookies it keeps) and builds requests and responses.
-using System.Reflection;
 
 namespace Microsoft.Web.WebView2.Core;
 
@@ -12,12 +11,9 @@ public class CoreWebView2Environment
 
     public string BrowserVersionString => "0.0.0.0 (stand-in: no renderer)";
 
-    public static async Task<CoreWebView2Environment> CreateAsync(
-        string browserExecutableFolder = null,
-        string userDataFolder = null,
-        CoreWebView2EnvironmentOptions options = null)
+    public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
     {
-        var folder = Path.GetFullPath(string.IsNullOrEmpty(userDataFolder) ? DefaultUserDataFolder() : userDataFolder)
+        var folder = Path.GetFullPath(userDataFolder)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         Directory.CreateDirectory(folder);
         await Task.Yield();
@@ -32,31 +28,4 @@ public class CoreWebView2Environment
         string uri, string Method, Stream postData, string Headers) =>
         new(uri, string.IsNullOrEmpty(Method) ? "GET" : Method, postData,
             new CoreWebView2HttpRequestHeaders(HeaderList.Parse(Headers)));
-
-    // The real runtime's default: "<program>.exe.WebView2" beside the program.
-    private static string DefaultUserDataFolder()
-    {
-        var program = Assembly.GetEntryAssembly()?.GetName().Name ?? "WebView2StandIn";
-        return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program + ".exe.WebView2");
-    }
-}
-
-public class CoreWebView2EnvironmentOptions
-{
-    public CoreWebView2EnvironmentOptions(
-        string additionalBrowserArguments = null,
-        string language = null,
-        string targetCompatibleBrowserVersion = null,
-        bool allowSingleSignOnUsingOSPrimaryAccount = false)
-    {
-        AdditionalBrowserArguments = additionalBrowserArguments;
-        Language = language;
-        TargetCompatibleBrowserVersion = targetCompatibleBrowserVersion;
-        AllowSingleSignOnUsingOSPrimaryAccount = allowSingleSignOnUsingOSPrimaryAccount;
-    }
-
-    public string AdditionalBrowserArguments { get; set; }
-    public string Language { get; set; }
-    public string TargetCompatibleBrowserVersion { get; set; }
-    public bool AllowSingleSignOnUsingOSPrimaryAccount { get; set; }
 }

@@ -22,7 +22,6 @@ public class WebView2 : Control
     private static readonly Regex Spaces = new(@"\s+", RegexOptions.CultureInvariant);
 
     private CoreWebView2 core;
-    private CoreWebView2Environment requestedEnvironment;
     private Task initialization;
 
     public WebView2()
@@ -37,31 +36,17 @@ public class WebView2 : Control
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     public CoreWebView2 CoreWebView2 => core;
 
-    public Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+    public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
     {
         if (IsDisposed)
         {
             return Task.FromException(new ObjectDisposedException(nameof(WebView2)));
         }
-        if (initialization is not null)
-        {
-            var current = core?.Environment ?? requestedEnvironment;
-            if (environment is not null && current is not null && !ReferenceEquals(environment, current))
-            {
-                throw new ArgumentException(
-                    "WebView2 was already initialized with a different CoreWebView2Environment.", nameof(environment));
-            }
-            return initialization;
-        }
-        requestedEnvironment = environment;
-        var context = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
-        initialization = InitializeAsync(environment, context);
-        return initialization;
+        return initialization ??= InitializeAsync(environment, SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
     }
 
     private async Task InitializeAsync(CoreWebView2Environment environment, SynchronizationContext context)
     {
-        environment ??= await CoreWebView2Environment.CreateAsync();
         var created = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         context.Post(_ =>
         {

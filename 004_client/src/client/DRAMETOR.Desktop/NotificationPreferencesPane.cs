@@ -8,14 +8,8 @@ namespace Drametor.Jp.Desktop;
 /// recoveries (back online, normalizations) are sent too. The choice belongs to
 /// the account on the server, so every account loads its own.
 /// </summary>
-public sealed class NotificationPreferencesPane : UserControl
+public sealed class NotificationPreferencesPane : ManagementPane
 {
-    private static readonly Color ErrorColor = Color.FromArgb(160, 30, 30);
-    private static readonly Color DoneColor = Color.FromArgb(31, 103, 58);
-
-    private readonly ApiClient api;
-    private readonly Action expired;
-    private readonly CancellationToken token;
     private readonly CheckedListBox cities = new()
     {
         CheckOnClick = true, IntegralHeight = false, Width = 460, Height = 160,
@@ -27,19 +21,9 @@ public sealed class NotificationPreferencesPane : UserControl
     };
     private readonly Button save = ManagementUi.Button("&Salvar notificações", true);
     private readonly Button reload = ManagementUi.Button("A&tualizar");
-    private readonly Label status = ManagementUi.Text("");
-    // A load or save in flight belongs to the account of its generation; a reset
-    // starts a new generation and its answers are then discarded.
-    private int generation;
-    private bool loading, saving;
 
-    public NotificationPreferencesPane(ApiClient api, Action expired, CancellationToken token)
+    public NotificationPreferencesPane(ApiClient api, Action expired, CancellationToken token) : base(api, expired, token)
     {
-        (this.api, this.expired, this.token) = (api, expired, token);
-        Dock = DockStyle.Fill;
-        BackColor = Color.White;
-        Font = new Font("Segoe UI", 10F);
-        status.AccessibleRole = AccessibleRole.Alert;
         var layout = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill, AutoScroll = true, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(24)
@@ -62,98 +46,53 @@ public sealed class NotificationPreferencesPane : UserControl
         UpdateControls();
     }
 
-    /// <summary>True once the current account's cities and preferences were read.</summary>
-    public bool Loaded { get; private set; }
-
-    public async Task LoadAsync()
+    public Task LoadAsync() => RunAsync("Carregando cidades…", async current =>
     {
-        if (loading || saving || IsDisposed) return;
-        var current = generation;
-        loading = true;
-        UpdateControls();
-        Report("Carregando cidades…", SystemColors.ControlText);
+        var options = await api.CitiesAsync(token);
+        if (!current()) return;
+        cities.BeginUpdate();
         try
         {
-            var options = await api.CitiesAsync(token);
-            if (current != generation || IsDisposed) return;
-            cities.BeginUpdate();
-            try
-            {
-                cities.Items.Clear();
-                foreach (var city in options!.Cities ?? [])
-                    cities.Items.Add(new ManagementUi.CityItem(city), options.Preferences?.CitiesSinceUtc?.ContainsKey(city.Id) == true);
-            }
-            finally { cities.EndUpdate(); }
-            FitList();
-            recoveries.Checked = options.Preferences?.SendRecoveries == true;
-            Loaded = true;
-            Report(cities.Items.Count == 0 ? "Nenhuma cidade está disponível para a sua conta." : "", SystemColors.ControlText);
+            cities.Items.Clear();
+            foreach (var city in options!.Cities ?? [])
+                cities.Items.Add(new ManagementUi.CityItem(city), options.Preferences?.CitiesSinceUtc?.ContainsKey(city.Id) == true);
         }
-        catch (LoginRequiredException) { if (current == generation) expired(); }
-        catch (SessionChangedException) { }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception error) { if (current == generation && !IsDisposed) Report(ManagementUi.Message(error), ErrorColor); }
-        finally
-        {
-            if (current == generation)
-            {
-                loading = false;
-                if (!IsDisposed) UpdateControls();
-            }
-        }
-    }
+        finally { cities.EndUpdate(); }
+        FitList();
+        recoveries.Checked = options.Preferences?.SendRecoveries == true;
+        Loaded = true;
+        Report(cities.Items.Count == 0 ? "Nenhuma cidade está disponível para a sua conta." : "", SystemColors.ControlText);
+    });
 
-    /// <summary>Forgets the previous account's choices so the next account loads its own.</summary>
-    public void ResetAccount()
+    public override void ResetAccount()
     {
-        generation++;
-        loading = saving = false;
-        Loaded = false;
+        base.ResetAccount();
         if (IsDisposed) return;
         cities.Items.Clear();
         FitList();
         recoveries.Checked = false;
-        Report("", SystemColors.ControlText);
-        UpdateControls();
     }
 
     private async Task SaveAsync()
     {
-        if (loading || saving || !Loaded) return;
-        var current = generation;
+        if (!Loaded) return;
         var ids = cities.CheckedItems.Cast<ManagementUi.CityItem>().Select(item => item.City.Id).ToArray();
-        saving = true;
-        UpdateControls();
-        Report("Salvando…", SystemColors.ControlText);
-        try
+        await RunAsync("Salvando…", async current =>
         {
             await api.SavePreferencesAsync(new PreferenceSelection(ids, recoveries.Checked), token);
-            if (current != generation || IsDisposed) return;
+            if (!current()) return;
             Report(ids.Length == 0
                 ? "Notificações salvas. Nenhuma cidade marcada: você não receberá alertas de cidades."
                 : "Notificações salvas. Os próximos alertas seguem esta escolha.", DoneColor);
-        }
-        catch (LoginRequiredException) { if (current == generation) expired(); }
-        catch (SessionChangedException) { }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception error) { if (current == generation && !IsDisposed) Report(ManagementUi.Message(error), ErrorColor); }
-        finally
-        {
-            if (current == generation)
-            {
-                saving = false;
-                if (!IsDisposed) UpdateControls();
-            }
-        }
+        });
     }
 
-    private void UpdateControls()
+    protected override void UpdateControls()
     {
-        var idle = !loading && !saving;
-        save.Enabled = idle && Loaded;
-        reload.Enabled = idle;
-        cities.Enabled = recoveries.Enabled = idle && Loaded;
-        UseWaitCursor = !idle;
+        save.Enabled = !busy && Loaded;
+        reload.Enabled = !busy;
+        cities.Enabled = recoveries.Enabled = !busy && Loaded;
+        UseWaitCursor = busy;
     }
 
     // Show every city up to twelve; a longer list scrolls inside the box.
@@ -166,11 +105,5 @@ public sealed class NotificationPreferencesPane : UserControl
     private void ClearConfirmation()
     {
         if (status.ForeColor == DoneColor) Report("", SystemColors.ControlText);
-    }
-
-    private void Report(string text, Color color)
-    {
-        status.ForeColor = color;
-        status.Text = text;
     }
 }

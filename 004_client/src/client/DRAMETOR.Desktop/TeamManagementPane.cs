@@ -7,34 +7,19 @@ namespace Drametor.Jp.Desktop;
 /// The Usuários tab (administrators): the team's accounts, their profile and
 /// cities, the collaborators' link with the Central and the team-wide alert criteria.
 /// </summary>
-public sealed class TeamManagementPane : UserControl
+public sealed class TeamManagementPane : ManagementPane
 {
-    private static readonly Color ErrorColor = Color.FromArgb(160, 30, 30);
-    private static readonly Color DoneColor = Color.FromArgb(31, 103, 58);
-
-    private readonly ApiClient api;
-    private readonly Action expired;
-    private readonly CancellationToken token;
     private readonly DataGridView grid = ManagementUi.Grid("Usuário", "Nome", "Perfil", "Ativo", "Cidades");
     private readonly Button create = ManagementUi.Button("&Novo usuário", true);
     private readonly Button edit = ManagementUi.Button("&Editar");
     private readonly Button link = ManagementUi.Button("&Vínculo com a Central");
     private readonly Button criteria = ManagementUi.Button("&Critérios gerais de alerta");
     private readonly Button reload = ManagementUi.Button("A&tualizar");
-    private readonly Label status = ManagementUi.Text("");
     private CityOption[] cities = [];
-    // An operation in flight belongs to the account of its generation; a reset
-    // starts a new generation and the old answers are discarded.
-    private int generation;
-    private bool busy, dialogOpen;
+    private bool dialogOpen;
 
-    public TeamManagementPane(ApiClient api, Action expired, CancellationToken token)
+    public TeamManagementPane(ApiClient api, Action expired, CancellationToken token) : base(api, expired, token)
     {
-        (this.api, this.expired, this.token) = (api, expired, token);
-        Dock = DockStyle.Fill;
-        BackColor = Color.White;
-        Font = new Font("Segoe UI", 10F);
-        status.AccessibleRole = AccessibleRole.Alert;
         status.Margin = new Padding(0, 8, 0, 0);
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, Padding = new Padding(24) };
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -68,57 +53,29 @@ public sealed class TeamManagementPane : UserControl
         UpdateControls();
     }
 
-    /// <summary>True once the current account's team list was read.</summary>
-    public bool Loaded { get; private set; }
-
     public Task LoadAsync() => ReloadAsync(null);
 
-    /// <summary>Forgets the previous account's team so the next account loads its own.</summary>
-    public void ResetAccount()
+    public override void ResetAccount()
     {
-        generation++;
-        busy = dialogOpen = false;
-        Loaded = false;
+        base.ResetAccount();
+        dialogOpen = false;
         cities = [];
-        if (IsDisposed) return;
-        grid.Rows.Clear();
-        Report("", SystemColors.ControlText);
-        UpdateControls();
+        if (!IsDisposed) grid.Rows.Clear();
     }
 
     private TeamUser? Selected => grid.SelectedRows.Count == 1 ? grid.SelectedRows[0].Tag as TeamUser : null;
 
-    private async Task ReloadAsync(string? done)
+    private Task ReloadAsync(string? done) => RunAsync("Carregando usuários…", async current =>
     {
-        if (busy || IsDisposed) return;
-        var current = generation;
-        busy = true;
-        UpdateControls();
-        Report("Carregando usuários…", SystemColors.ControlText);
-        try
-        {
-            var users = await api.UsersAsync(token);
-            if (current != generation || IsDisposed) return;
-            var catalog = await api.CitiesAsync(token);
-            if (current != generation || IsDisposed) return;
-            cities = catalog!.Cities ?? [];
-            Fill(users ?? []);
-            Loaded = true;
-            Report(done ?? (grid.Rows.Count == 0 ? "Nenhum usuário cadastrado." : ""), done is null ? SystemColors.ControlText : DoneColor);
-        }
-        catch (LoginRequiredException) { if (current == generation) expired(); }
-        catch (SessionChangedException) { }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception error) { if (current == generation && !IsDisposed) Report(ManagementUi.Message(error), ErrorColor); }
-        finally
-        {
-            if (current == generation)
-            {
-                busy = false;
-                if (!IsDisposed) UpdateControls();
-            }
-        }
-    }
+        var users = await api.UsersAsync(token);
+        if (!current()) return;
+        var catalog = await api.CitiesAsync(token);
+        if (!current()) return;
+        cities = catalog!.Cities ?? [];
+        Fill(users ?? []);
+        Loaded = true;
+        Report(done ?? (grid.Rows.Count == 0 ? "Nenhum usuário cadastrado." : ""), done is null ? SystemColors.ControlText : DoneColor);
+    });
 
     private void Fill(TeamUser[] users)
     {
@@ -156,32 +113,16 @@ public sealed class TeamManagementPane : UserControl
 
     private async Task OpenCriteriaAsync()
     {
-        if (busy) return;
-        var current = generation;
-        busy = true;
-        UpdateControls();
-        Report("Consultando os critérios atuais…", SystemColors.ControlText);
+        var current = Generation;
         MonitorConfiguration? settings = null;
-        try
+        await RunAsync("Consultando os critérios atuais…", async valid =>
         {
             settings = (await api.SnapshotAsync(token))?.Settings;
-            if (current != generation || IsDisposed) return;
+            if (!valid()) return;
             if (settings is null) Report("Os critérios atuais não puderam ser lidos. Tente novamente.", ErrorColor);
             else Report("", SystemColors.ControlText);
-        }
-        catch (LoginRequiredException) { if (current == generation) expired(); }
-        catch (SessionChangedException) { }
-        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
-        catch (Exception error) { if (current == generation && !IsDisposed) Report(ManagementUi.Message(error), ErrorColor); }
-        finally
-        {
-            if (current == generation)
-            {
-                busy = false;
-                if (!IsDisposed) UpdateControls();
-            }
-        }
-        if (settings is null || current != generation || IsDisposed) return;
+        });
+        if (settings is null || current != Generation || IsDisposed) return;
         await OpenAsync(() => new MonitorConfigurationDialog(api, settings, expired, token), "Critérios gerais salvos.");
     }
 
@@ -189,7 +130,7 @@ public sealed class TeamManagementPane : UserControl
     private async Task OpenAsync(Func<Form> open, string? done)
     {
         if (busy || !Loaded) return;
-        var current = generation;
+        var current = Generation;
         busy = dialogOpen = true;
         UpdateControls();
         DialogResult result;
@@ -200,29 +141,23 @@ public sealed class TeamManagementPane : UserControl
         }
         finally
         {
-            if (current == generation)
+            if (current == Generation)
             {
                 busy = dialogOpen = false;
                 if (!IsDisposed) UpdateControls();
             }
         }
         // A dialog that found the session expired has already reset this pane.
-        if (current != generation || IsDisposed) return;
+        if (current != Generation || IsDisposed) return;
         if (result == DialogResult.OK) await ReloadAsync(done);
     }
 
-    private void UpdateControls()
+    protected override void UpdateControls()
     {
         var ready = !busy && Loaded;
         create.Enabled = criteria.Enabled = ready;
         edit.Enabled = link.Enabled = ready && Selected is not null;
         reload.Enabled = !busy;
         UseWaitCursor = busy && !dialogOpen;
-    }
-
-    private void Report(string text, Color color)
-    {
-        status.ForeColor = color;
-        status.Text = text;
     }
 }
