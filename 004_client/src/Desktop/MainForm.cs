@@ -287,9 +287,9 @@ public sealed class MainForm : DpiForm
         private void HideToTray()
         {
             mapPane.SetForegroundAsync(false);
+            ShowInTaskbar = false;
             Hide();
             WindowState = FormWindowState.Normal;
-            ShowInTaskbar = false;
             _ = Handle;
         }
 
