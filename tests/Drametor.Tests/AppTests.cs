@@ -93,6 +93,7 @@ sealed class FakeService(Func<string, HttpResponseMessage> answer) : HttpMessage
     }
 }
 
+[Collection("UI")]
 public sealed class ClientTests
 {
     [Fact]
