@@ -55,13 +55,17 @@ public sealed partial class MapPane
                 previewStage = "created";
                 return true;
             }
-            catch (Exception error) when (attempt < 3)
+            catch (Exception error)
             {
                 previewFailure = $"{error.GetType().Name}:{error.HResult:X8}";
                 if (page is not null)
                 {
                     surface.Controls.Remove(page);
                     page.Dispose();
+                }
+                if (attempt == 3)
+                {
+                    throw;
                 }
                 await Task.Delay(750);
                 if (!Current(ticket, owner))

@@ -1364,7 +1364,10 @@ public sealed partial class MapPane : UserControl
 
     internal async Task WaitSessionIdleAsync()
     {
-        await serial.WaitAsync().WaitAsync(TimeSpan.FromSeconds(15));
+        if (!await serial.WaitAsync(TimeSpan.FromSeconds(15)))
+        {
+            throw new TimeoutException();
+        }
         serial.Release();
     }
 
