@@ -122,7 +122,7 @@ public static class Package
             if (parts.Length == 0 || parts.Any(p => string.IsNullOrEmpty(p) || p is "." or ".." || p.EndsWith(' ') || p.EndsWith('.') ||
                 p.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || Regex.IsMatch(p, @"\A(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])(\.|\z)", RegexOptions.IgnoreCase)) ||
                 !paths.Add(string.Join('/', parts)) ||
-                (entry.ExternalAttributes & 1024) is not 0 || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000)
+                (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) is not 0 || ((entry.ExternalAttributes >> 16) & 0xF000) == 0xA000)
                 throw new InvalidDataException("Caminho inválido no pacote.");
             total = checked(total + entry.Length);
             if (total > 1200000000 || entry.Length > 300000000) throw new InvalidDataException();
@@ -165,12 +165,12 @@ public static class Package
         catch
         {
             if (hadExisting) Directory.Move(old, target);
-            File.Delete(target + ".update-journal");
+            File.Delete(journal);
             throw;
         }
         // Commit: the candidate is live, so the journal no longer points at a
         // rollback.
-        try { File.Delete(target + ".update-journal"); }
+        try { File.Delete(journal); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
         return old;
     }

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Security.Cryptography;
-using Drametor;
 
 namespace Drametor.Updates;
 
@@ -28,7 +27,7 @@ public sealed class Transport : IDisposable
     {
         using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         deadline.CancelAfter(TimeSpan.FromSeconds(15));
-        using HttpResponseMessage response = await client.GetAsync("https://updates.example/drametor/desktop/updates/stable.json",
+        using HttpResponseMessage response = await client.GetAsync(Release.ManifestUrl,
             HttpCompletionOption.ResponseHeadersRead, deadline.Token);
         response.EnsureSuccessStatusCode();
         // Bound the payload by the Content-Length header and again while reading.
