@@ -70,18 +70,16 @@ internal sealed class UninstallForm : Form
         if (args.Length != 3 || !int.TryParse(args[1], out var processId) ||
             !long.TryParse(args[2], out var processStartTime))
             throw new InvalidDataException();
-        var checks = Environment.ProcessPath;
-        if (checks == null)
+        var executable = Environment.ProcessPath;
+        if (executable == null)
             throw new InvalidDataException();
-        var jobDirectory = Path.GetDirectoryName(checks);
+        var jobDirectory = Path.GetDirectoryName(executable);
         Package.UseJobWorkingDirectory(jobDirectory);
-        Package.RequireExternalUpdater(checks);
+        Package.RequireExternalUpdater(executable);
         try
         {
             using var updater = Process.GetProcessById(processId);
-            var updaterStartTime = updater.StartTime;
-            updaterStartTime = updaterStartTime.ToUniversalTime();
-            if (updaterStartTime.Ticks != processStartTime ||
+            if (updater.StartTime.ToUniversalTime().Ticks != processStartTime ||
                 updater.SessionId != Process.GetCurrentProcess().SessionId ||
                 !InstalledApp.IsInstalledExecutable(updater.MainModule?.FileName))
                 throw new InvalidDataException();
@@ -133,7 +131,7 @@ internal sealed class UninstallForm : Form
             using (var command = Registry.CurrentUser.OpenSubKey(
                        @"Software\Classes\zalrivex-drametor\shell\open\command"))
             {
-                if (new[] { "DRAMETOR.exe", "DrametorJpAlertas.exe" }.Any(name =>
+                if (new[] { InstalledApp.ExecutableName, InstalledApp.LegacyExecutableName }.Any(name =>
                         command?.GetValue("") as string == "\"" +
                         Path.Combine(Package.InstallRoot, name) + "\" --open-app \"%1\""))
                     Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\zalrivex-drametor", false);

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Drametor.Updates;
-using InstalledProcess = System.Diagnostics.Process;
 
 namespace Drametor.Updater;
 
@@ -175,7 +174,7 @@ sealed class UpdateForm : Form
                 Package.Extract(zip, candidate);
             }, stop.Token);
             if (AssemblyName.GetAssemblyName(Path.Combine(candidate, "DRAMETOR.dll")).Version.ToString(3) != release.Version
-                || !File.Exists(Path.Combine(candidate, "DRAMETOR.exe")))
+                || !File.Exists(Path.Combine(candidate, InstalledApp.ExecutableName)))
                 throw new InvalidDataException();
 
             stop.Token.ThrowIfCancellationRequested();
@@ -190,7 +189,7 @@ sealed class UpdateForm : Form
             detail.Text = $"DRAMETOR {release.Version} instalado. Abrindo o aplicativo…";
             progress.Style = ProgressBarStyle.Continuous;
             progress.Value = 100;
-            Process.Start(new ProcessStartInfo(Path.Combine(Package.InstallRoot, "DRAMETOR.exe"))
+            Process.Start(new ProcessStartInfo(Path.Combine(Package.InstallRoot, InstalledApp.ExecutableName))
             {
                 UseShellExecute = true,
                 WorkingDirectory = Package.InstallRoot,
@@ -227,9 +226,9 @@ sealed class UpdateForm : Form
     {
         if (parentId is int pid)
         {
-            using var process = InstalledProcess.GetProcessById(pid);
+            using var process = Process.GetProcessById(pid);
             if (process.StartTime.ToUniversalTime().Ticks != parentStart
-                || process.SessionId != InstalledProcess.GetCurrentProcess().SessionId
+                || process.SessionId != Process.GetCurrentProcess().SessionId
                 || !InstalledApp.IsInstalledExecutable(process.MainModule?.FileName))
                 throw new InvalidDataException();
             using var done = EventWaitHandle.OpenExisting(ready!);
@@ -256,7 +255,7 @@ sealed class UpdateForm : Form
         finally { mutex.ReleaseMutex(); }
     }
 
-    static bool RunningApp() => InstalledApp.ProcessNames.SelectMany(InstalledProcess.GetProcessesByName).Any(process =>
+    static bool RunningApp() => InstalledApp.ProcessNames.SelectMany(Process.GetProcessesByName).Any(process =>
     {
         using (process)
         {
