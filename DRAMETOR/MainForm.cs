@@ -39,7 +39,6 @@ public sealed class MainForm : DpiForm
     private readonly Button logout = new() { Text = "Desconectar", AutoSize = true, Enabled = false };
     private readonly ListBox recent = new() { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
     private bool exit;
-    private readonly bool background;
     private readonly bool preview;
     private readonly bool startupPreview;
     private int failures;
@@ -153,7 +152,6 @@ public sealed class MainForm : DpiForm
         if (startupPreview && !preview) throw new ArgumentException("Startup preview requires the isolated preview mode.");
         this.api = preview ? ApiClient.Preview(startupPreview) : new();
         this.startupPreview = startupPreview;
-        this.background = background;
         this.preview = preview;
         this.storage = new(preview ? Path.Combine(Path.GetTempPath(), "Zalrivex", "DrametorWindowsPreview", Environment.ProcessId.ToString()) : null);
         InitializeShell();
@@ -735,10 +733,10 @@ public sealed class MainForm : DpiForm
 
         private void UpdateManagementAccount()
         {
-            var account = session?.Username;
-            if (managementAccount != account || managementGeneration != api.SessionGeneration)
+            var sessionAccount = session?.Username;
+            if (managementAccount != sessionAccount || managementGeneration != api.SessionGeneration)
             {
-                managementAccount = account;
+                managementAccount = sessionAccount;
                 managementGeneration = api.SessionGeneration;
                 accountDetails = null;
                 preferencesPane!.ResetAccount();
@@ -920,7 +918,7 @@ public sealed class MainForm : DpiForm
                 dialog.Close();
             }
             var savedSize = Size;
-            Size = new(900, 640);
+            Size = MinimumSize;
             PerformLayout();
             LayoutNavigation();
             await Task.Delay(100);
@@ -975,10 +973,10 @@ public sealed class MainForm : DpiForm
                 DrawToBitmap(map, new(Point.Empty, map.Size));
                 map.Save(Path.Combine(folder, "native-map-layout.png"), ImageFormat.Png);
             }
-            using (var accountBitmap = new Bitmap(navigation.Width, navigation.Height))
+            using (var navigationBitmap = new Bitmap(navigation.Width, navigation.Height))
             {
-                navigation.DrawToBitmap(accountBitmap, new(Point.Empty, accountBitmap.Size));
-                accountBitmap.Save(Path.Combine(folder, "native-navigation.png"), ImageFormat.Png);
+                navigation.DrawToBitmap(navigationBitmap, new(Point.Empty, navigationBitmap.Size));
+                navigationBitmap.Save(Path.Combine(folder, "native-navigation.png"), ImageFormat.Png);
             }
             var savedSize = Size;
             Size = MinimumSize;
@@ -1203,13 +1201,13 @@ public sealed class MainForm : DpiForm
         layingOutNavigation = true;
         try
         {
-            var sections = new[] { mapNavigation, alertsNavigation, accountNavigation, notificationsNavigation, usersNavigation }.Where(item => item.Available)
+            var usedWidth = new[] { mapNavigation, alertsNavigation, accountNavigation, notificationsNavigation, usersNavigation }.Where(item => item.Available)
                 .Sum(item => item.GetPreferredSize(Size.Empty).Width + item.Margin.Horizontal);
             if (mapActionsButton.Available)
-                sections += mapActionsButton.GetPreferredSize(Size.Empty).Width + mapActionsButton.Margin.Horizontal;
+                usedWidth += mapActionsButton.GetPreferredSize(Size.Empty).Width + mapActionsButton.Margin.Horizontal;
             if (centralNavigation.Available)
-                sections += centralNavigation.GetPreferredSize(Size.Empty).Width + centralNavigation.Margin.Horizontal;
-            var available = navigation.ClientSize.Width - sections - navigation.Padding.Horizontal
+                usedWidth += centralNavigation.GetPreferredSize(Size.Empty).Width + centralNavigation.Margin.Horizontal;
+            var available = navigation.ClientSize.Width - usedWidth - navigation.Padding.Horizontal
                 - LogicalToDeviceUnits(16);
             status.Visible = available >= LogicalToDeviceUnits(120);
             status.Width = Math.Max(0, Math.Min(LogicalToDeviceUnits(480), available));
@@ -1259,18 +1257,18 @@ public sealed class MainForm : DpiForm
         Check(sessionBytes.SequenceEqual(SHA256.HashData(File.ReadAllBytes(sessionPath))) && sessionWritten == File.GetLastWriteTimeUtc(sessionPath),
             "restored DPAPI session file never rewritten");
         Check(state.Pending.Count == 0 && state.RecentNotices.Count == 0, "no notification publication requested");
-        foreach (var feed in new[] { false, true })
+        foreach (var readFeed in new[] { false, true })
         {
             using var stale = ApiClient.Preview(true);
             stale.PreviewTransport.BeforeStartupResponse = () => stale.Token = new string('B', 64);
             var rejected = false;
             try
             {
-                if (feed) _ = await stale.ReadAsync(null);
+                if (readFeed) _ = await stale.ReadAsync(null);
                 else _ = await stale.AccountAsync();
             }
             catch (SessionChangedException) { rejected = true; }
-            Check(rejected, feed ? "stale feed response rejected" : "stale identity response rejected");
+            Check(rejected, readFeed ? "stale feed response rejected" : "stale identity response rejected");
         }
         using (var expired = ApiClient.Preview(true))
         {
@@ -1458,13 +1456,13 @@ public sealed class MainForm : DpiForm
                 Package.Extract(Path.Combine(job, "package.zip"), prepared);
             }, cancellation.Token);
             cancellation.Token.ThrowIfCancellationRequested();
-            var worker = Path.Combine(job, "Drametor.Updater.exe");
-            File.Copy(Path.Combine(prepared, "Drametor.Updater.exe"), worker, false);
+            var updater = Path.Combine(job, "Drametor.Updater.exe");
+            File.Copy(Path.Combine(prepared, "Drametor.Updater.exe"), updater, false);
             await Task.Run(() => Package.RemoveStaging(prepared), cancellation.Token);
             var readyName = @"Local\Zalrivex.DrametorUpdate." + Path.GetFileName(job);
             using var ready = new EventWaitHandle(false, EventResetMode.ManualReset, readyName);
             using var process = Process.GetCurrentProcess();
-            var start = new ProcessStartInfo(worker) { UseShellExecute = false, WorkingDirectory = job };
+            var start = new ProcessStartInfo(updater) { UseShellExecute = false, WorkingDirectory = job };
             foreach (var argument in new[]
             {
                 "--job", job, "--parent", Environment.ProcessId.ToString(),

@@ -11,8 +11,8 @@ public sealed partial class MapPane
     /// <summary>Creates the page of the current view (Central or map) on the pane's one
     /// profile. A failed attempt is retried after a short delay, three attempts in all;
     /// the last failure is thrown to OpenAsync, which offers the retry. Returns false when
-    /// the ticket or the account stopped being current, keeping nothing it made.</summary>
-    private async Task<bool> InitializeBrowserAsync(long ticket, string owner)
+    /// the open's generation or the account stopped being current, keeping nothing it made.</summary>
+    private async Task<bool> InitializeBrowserAsync(long openGeneration, string owner)
     {
         for (var attempt = 1; ; attempt++)
         {
@@ -27,7 +27,7 @@ public sealed partial class MapPane
                     throw new COMException("O perfil do navegador está em uso.", unchecked((int)0x80070005));
                 }
                 browserEnvironment ??= await CoreWebView2Environment.CreateAsync(null, profileFolder);
-                if (!Current(ticket, owner))
+                if (!Current(openGeneration, owner))
                 {
                     return false;
                 }
@@ -35,7 +35,7 @@ public sealed partial class MapPane
                 page = new WebView2 { Dock = DockStyle.Fill, Visible = false };
                 surface.Controls.Add(page);
                 await page.EnsureCoreWebView2Async(browserEnvironment);
-                if (!Current(ticket, owner))
+                if (!Current(openGeneration, owner))
                 {
                     surface.Controls.Remove(page);
                     page.Dispose();
@@ -68,7 +68,7 @@ public sealed partial class MapPane
                     throw;
                 }
                 await Task.Delay(750);
-                if (!Current(ticket, owner))
+                if (!Current(openGeneration, owner))
                 {
                     return false;
                 }

@@ -274,7 +274,7 @@ public sealed partial class MapPane : UserControl
             return;
         }
 
-        var ticket = generation;
+        var openGeneration = generation;
         var owner = account;
         if (reload || browser is null || readyAccount != owner || equipmentTarget is not null)
         {
@@ -284,7 +284,7 @@ public sealed partial class MapPane : UserControl
         await serial.WaitAsync();
         try
         {
-            if (!Current(ticket, owner))
+            if (!Current(openGeneration, owner))
             {
                 return;
             }
@@ -303,11 +303,11 @@ public sealed partial class MapPane : UserControl
 
             ShowMessage("Abrindo mapa protegido…");
             previewStage = "create-control";
-            if (browser is null && !await InitializeBrowserAsync(ticket, owner))
+            if (browser is null && !await InitializeBrowserAsync(openGeneration, owner))
             {
                 return;
             }
-            if (!Current(ticket, owner))
+            if (!Current(openGeneration, owner))
             {
                 return;
             }
@@ -340,7 +340,7 @@ public sealed partial class MapPane : UserControl
                 {
                     await core.Profile.ClearBrowsingDataAsync(CoreWebView2BrowsingDataKinds.AllProfile);
                 }
-                if (!Current(ticket, owner))
+                if (!Current(openGeneration, owner))
                 {
                     return;
                 }
@@ -349,7 +349,7 @@ public sealed partial class MapPane : UserControl
                 readyAccount = owner;
                 navigate = true;
             }
-            if (!Current(ticket, owner))
+            if (!Current(openGeneration, owner))
             {
                 return;
             }
@@ -357,15 +357,15 @@ public sealed partial class MapPane : UserControl
             var nativeHandoff = false;
             if (navigate && (pageTarget is null || reload) && LoginApi is not null)
             {
-                accessRecoveries[core] = new(owner, SelectedCentral, ticket, DateTimeOffset.UtcNow, pageTarget, true)
+                accessRecoveries[core] = new(owner, SelectedCentral, openGeneration, DateTimeOffset.UtcNow, pageTarget, true)
                 {
                     DocumentRenewed = pageTarget is not null
                 };
                 nativeHandoff = await SendNativeAccessAsync(
-                    core, ticket, owner,
+                    core, openGeneration, owner,
                     equipmentTarget is not null ? "localizar" : ShowingCentral ? "central" : "mapa-v5",
                     equipmentTarget);
-                if (!Current(ticket, owner))
+                if (!Current(openGeneration, owner))
                 {
                     return;
                 }
@@ -396,8 +396,8 @@ public sealed partial class MapPane : UserControl
                 core.Stop();
                 if (pageTarget is not null)
                 {
-                    accessRecoveries[core] = new(owner, SelectedCentral, ticket, DateTimeOffset.UtcNow, pageTarget, false);
-                    programmingContinuations[core] = new(pageTarget, owner, SelectedCentral, ticket);
+                    accessRecoveries[core] = new(owner, SelectedCentral, openGeneration, DateTimeOffset.UtcNow, pageTarget, false);
+                    programmingContinuations[core] = new(pageTarget, owner, SelectedCentral, openGeneration);
                     core.Navigate(pageTarget);
                 }
                 else
@@ -420,7 +420,7 @@ public sealed partial class MapPane : UserControl
         }
         catch (Exception error)
         {
-            if (!Current(ticket, owner))
+            if (!Current(openGeneration, owner))
             {
                 DisposeFailedBrowser();
                 return;
@@ -440,8 +440,8 @@ public sealed partial class MapPane : UserControl
         }
     }
 
-    private bool Current(long ticket, string owner) =>
-        !closing && generation == ticket && string.Equals(account, owner, StringComparison.Ordinal);
+    private bool Current(long openGeneration, string owner) =>
+        !closing && generation == openGeneration && string.Equals(account, owner, StringComparison.Ordinal);
 
     private void DisposeFailedBrowser()
     {
@@ -1150,7 +1150,7 @@ public sealed partial class MapPane : UserControl
             return false;
         }
         var queuedGeneration = generation;
-        var queuedOwner = account!;
+        var queuedOwner = account;
         var queuedCity = SelectedCentral;
         BeginInvoke(() =>
         {
@@ -1497,10 +1497,10 @@ public sealed partial class MapPane : UserControl
     }
 
     private async Task<bool> SendNativeAccessAsync(
-        CoreWebView2 core, long ticket, string owner, string destination,
+        CoreWebView2 core, long openGeneration, string owner, string destination,
         Drametor.Navigation.EquipmentTarget? focus = null)
     {
-        if (LoginApi is null || !Current(ticket, owner) || !IsActivePage(core))
+        if (LoginApi is null || !Current(openGeneration, owner) || !IsActivePage(core))
         {
             return false;
         }
@@ -1508,7 +1508,7 @@ public sealed partial class MapPane : UserControl
         var handoff = SelectedCentral == MapCentral.JoaoPessoa
             ? new ApiClient.CentralHandoff(false, null, null)
             : await LoginApi.CentralTicketAsync(central.Municipality, destination, CancellationToken.None);
-        if (!Current(ticket, owner) || !IsActivePage(core))
+        if (!Current(openGeneration, owner) || !IsActivePage(core))
         {
             return false;
         }
@@ -1520,7 +1520,7 @@ public sealed partial class MapPane : UserControl
             code = app.Code;
             url = app.Url;
         }
-        if (!Current(ticket, owner) || !IsActivePage(core))
+        if (!Current(openGeneration, owner) || !IsActivePage(core))
         {
             return false;
         }
