@@ -9,7 +9,7 @@ internal sealed class CentralLinkDialog : Form
     private ApiClient.CentralLinkStatus? status;
     private bool busy, sizing;
     public string? NextUsername { get; private set; }
-    private readonly TextBox name = Input("centralUsername", "Usuário da Central", 80), central = Input("centralPassword", "Senha da Central", 128, true), current = Input("appPassword", "Senha do app antes do vínculo", 128, true);
+    private readonly TextBox centralUsername = Input("centralUsername", "Usuário da Central", 80), centralPassword = Input("centralPassword", "Senha da Central", 128, true), appPassword = Input("appPassword", "Senha do app antes do vínculo", 128, true);
     private readonly Label heading = TextLabel("Vincular minha conta", true), state = TextLabel("Consultando situação…"), result = TextLabel(""), centralHeading = TextLabel("1. Sua conta na Central", true), centralHelp = TextLabel("Use os mesmos dados com que você entra na Central DRAMETOR da Zalrivex."), currentHeading = TextLabel("2. Confirme com a senha do app", true), currentLabel = TextLabel("Senha do app antes do vínculo"), currentHelp = TextLabel(""), nextStep = TextLabel("");
     private readonly Button save = ActionButton("Vincular e entrar novamente", "confirmLink", true), remove = ActionButton("Desvincular conta", "removeLink"), cancel = ActionButton("Fechar", "closeLink");
     private readonly LinkLabel refresh = new() { Name = "refreshLink", Text = "Atualizar situação", AutoSize = true, TabStop = true, Margin = new(0, 6, 0, 0) };
@@ -51,13 +51,13 @@ internal sealed class CentralLinkDialog : Form
         body.Dock = DockStyle.Top;
         Add(centralCredentials, centralHeading); Add(centralCredentials, centralHelp);
         Add(centralCredentials, TextLabel("Usuário da Central"));
-        Add(centralCredentials, name);
+        Add(centralCredentials, centralUsername);
         Add(centralPasswordRow, TextLabel("Senha da Central"));
-        Add(centralPasswordRow, PasswordInput(central, "Mostrar senha da Central"));
+        Add(centralPasswordRow, PasswordInput(centralPassword, "Mostrar senha da Central"));
         Add(centralCredentials, centralPasswordRow);
         Add(appConfirmation, currentHeading); Add(appConfirmation, currentHelp);
         Add(appConfirmation, currentLabel);
-        Add(appConfirmation, PasswordInput(current, "Mostrar senha do app"));
+        Add(appConfirmation, PasswordInput(appPassword, "Mostrar senha do app"));
         Add(body, centralCredentials);
         Add(body, appConfirmation);
         Add(body, TextLabel("A Central separada de ValreRa ainda não participa deste vínculo."));
@@ -91,8 +91,8 @@ internal sealed class CentralLinkDialog : Form
         FormClosing += (_, e) => { if (busy) e.Cancel = true; };
         // Passwords are secrets, not collaborator data. Remove them from the
         // control container as soon as the window goes away.
-        FormClosed += (_, _) => { current.Clear(); central.Clear(); };
-        foreach (var field in new[] { name, central, current })
+        FormClosed += (_, _) => { appPassword.Clear(); centralPassword.Clear(); };
+        foreach (var field in new[] { centralUsername, centralPassword, appPassword })
             field.TextChanged += (_, _) => { errors.SetError(field, ""); field.AccessibleDescription = ""; };
         Busy(true);
     }
@@ -152,10 +152,10 @@ internal sealed class CentralLinkDialog : Form
     void Busy(bool value)
     {
         busy = value;
-        save.Enabled = remove.Enabled = current.Enabled = central.Enabled = !value && status is not null;
+        save.Enabled = remove.Enabled = appPassword.Enabled = centralPassword.Enabled = !value && status is not null;
         refresh.Enabled = cancel.Enabled = !value;
-        name.Enabled = !value && status is not null;
-        name.ReadOnly = status?.State == "linked" || (target is null && status?.State == "pending");
+        centralUsername.Enabled = !value && status is not null;
+        centralUsername.ReadOnly = status?.State == "linked" || (target is null && status?.State == "pending");
         foreach (var toggle in passwordToggles) toggle.Enabled = !value && status is not null;
         UseWaitCursor = value;
     }
@@ -165,13 +165,13 @@ internal sealed class CentralLinkDialog : Form
         var linked = status.State == "linked"; var pending = status.State == "pending";
         state.Text = linked ? $"Vinculado à Central: {status.CentralUsername}" : pending ? "Aguardando confirmação do vínculo" : "Sua conta ainda não está vinculada";
         state.ForeColor = linked ? Color.FromArgb(31, 103, 58) : SystemColors.ControlText;
-        name.Text = status.CentralUsername ?? "";
+        centralUsername.Text = status.CentralUsername ?? "";
         centralPasswordRow.Visible = target is null && !linked;
         centralHeading.Text = target is not null ? (linked ? "Conta vinculada do colaborador" : "1. Conta do colaborador na Central") : (linked ? "Sua conta na Central" : "1. Sua conta na Central");
         centralHelp.Text = target is null ? (linked ? "Use este usuário e a senha da Central para entrar no app." : pending ? "Este usuário foi preparado pelo administrador. Confirme abaixo a senha desta conta da Central." : "Use os mesmos dados com que você entra na Central DRAMETOR da Zalrivex.") : "Informe o usuário da Central do colaborador. Ele confirmará a própria senha ao entrar na conta dele no app.";
         currentHeading.Text = linked ? "Desvincular esta conta (opcional)" : (target is null ? "2. Confirme com a senha do app" : "2. Autorize como administrador");
         currentLabel.Text = target is null ? "Senha do app antes do vínculo" : "Sua senha atual de administrador";
-        current.AccessibleName = currentLabel.Text;
+        appPassword.AccessibleName = currentLabel.Text;
         currentHelp.Text = target is not null ? "Use sua senha de entrada no app. Se a sua conta é vinculada, use sua senha da Central. Não informe a senha do colaborador." : (linked ? "Para voltar ao login anterior do app, informe a senha que você usava nele antes de vincular." : $"Conta do app: {status.Username}. Digite a senha que você usava para entrar no app. Ela pode ser diferente da senha da Central.");
         nextStep.Text = linked ? (target is null ? "O vínculo está ativo. Alterar minha senha, na aba Conta, muda a senha da Central e mantém este vínculo." : "O vínculo do colaborador está ativo. Para removê-lo, confirme sua própria senha de administrador.") : (target is null ? "Ao vincular, você sairá do app. Depois, entre com o usuário e a senha da Central. Suas cidades e permissões serão mantidas." : "Preparar o vínculo não o ativa: o colaborador ainda precisa confirmar as próprias credenciais em Conta → Vínculo com a Central.");
         save.Visible = !linked; remove.Visible = status.State != "none";
@@ -207,7 +207,7 @@ internal sealed class CentralLinkDialog : Form
         {
             errors.SetError(field, message);
             // ErrorProvider uses its help window, which is unreliable under the
-            // keyboard/screen-EXE harness; a described input is stable for MSAA.
+            // keyboard/screen-reader harness; a described input is stable for MSAA.
             field.AccessibleDescription = message;
             field.Focus(); field.SelectAll();
         }
@@ -217,17 +217,17 @@ internal sealed class CentralLinkDialog : Form
     {
         if (busy || status is null) return;
         errors.Clear();
-        if (!deleting && name.Text.Trim().Length == 0) { Feedback("Informe seu usuário da Central.", name); return; }
-        if (!deleting && target is null && central.Text.Length == 0) { Feedback("Informe a senha desta conta da Central.", central); return; }
-        if (current.Text.Length == 0) { Feedback(target is null ? "Informe a senha que você usava para entrar no app antes do vínculo." : "Informe sua senha atual de administrador.", current); return; }
+        if (!deleting && centralUsername.Text.Trim().Length == 0) { Feedback("Informe seu usuário da Central.", centralUsername); return; }
+        if (!deleting && target is null && centralPassword.Text.Length == 0) { Feedback("Informe a senha desta conta da Central.", centralPassword); return; }
+        if (appPassword.Text.Length == 0) { Feedback(target is null ? "Informe a senha que você usava para entrar no app antes do vínculo." : "Informe sua senha atual de administrador.", appPassword); return; }
         if (deleting && MessageBox.Show(this, "A conta voltará a usar o usuário e a senha anteriores do app. Você precisará entrar novamente nos aparelhos. Suas cidades e permissões serão mantidas.", "Desvincular conta?", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
         Busy(true); result.ForeColor = SystemColors.ControlText; result.Text = deleting ? "Desvinculando…" : "Confirmando os dados…"; result.Visible = true;
         try
         {
             await api.UpdateCentralLinkAsync(target is null ? (deleting ? "link/remove" : "link") : (deleting ? "links/remove" : "links/prepare"), new(
-                target, current.Text, name.Text.Trim(), central.Text, status.Revision), token);
-            current.Clear(); central.Clear();
-            if (target is null) { NextUsername = deleting ? status.Username : name.Text.Trim(); busy = false; DialogResult = DialogResult.OK; Close(); return; }
+                target, appPassword.Text, centralUsername.Text.Trim(), centralPassword.Text, status.Revision), token);
+            appPassword.Clear(); centralPassword.Clear();
+            if (target is null) { NextUsername = deleting ? status.Username : centralUsername.Text.Trim(); busy = false; DialogResult = DialogResult.OK; Close(); return; }
             if (!await LoadAsync()) { if (!IsDisposed) Feedback("A solicitação foi enviada, mas a situação não pôde ser atualizada. Clique em Atualizar situação antes de continuar.", null); return; }
             result.ForeColor = Color.FromArgb(31, 103, 58);
             result.Text = deleting ? "Vínculo removido. Cidades e permissões mantidas." : "Preparado. O colaborador precisa confirmar o vínculo na própria conta.";
@@ -241,15 +241,15 @@ internal sealed class CentralLinkDialog : Form
             // Leaving a stale "preparing" message beside visible credential
             // fields makes the correction ambiguous. Return focus with the
             // failure status so retry begins in the correct secret field.
-            if (target is null && message == "Confira a senha atual do app.") Feedback("A senha do app não foi confirmada. Use a senha com que você entrava no app antes do vínculo.", current);
-            else if (target is null && message == "Não foi possível confirmar o usuário e a senha da Central.") Feedback("Confira o usuário e a senha da Central nos campos da primeira etapa.", central);
+            if (target is null && message == "Confira a senha atual do app.") Feedback("A senha do app não foi confirmada. Use a senha com que você entrava no app antes do vínculo.", appPassword);
+            else if (target is null && message == "Não foi possível confirmar o usuário e a senha da Central.") Feedback("Confira o usuário e a senha da Central nos campos da primeira etapa.", centralPassword);
             else Feedback(message, null);
         }
         finally { if (!IsDisposed) Busy(false); }
     }
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { current.Clear(); central.Clear(); errors.Dispose(); }
+        if (disposing) { appPassword.Clear(); centralPassword.Clear(); errors.Dispose(); }
         base.Dispose(disposing);
     }
 }

@@ -1082,7 +1082,7 @@ public sealed class MainForm : DpiForm
             foreach (ToolStripMenuItem option in centralMenu.DropDownItems)
             {
                 option.Checked = option.Tag is MapCentral value && mapPane.SelectedCentral == value;
-                option.Visible = option.Tag is MapCentral access && mapPane.CanAccessCentral(access);
+                option.Visible = option.Tag is MapCentral central && mapPane.CanAccessCentral(central);
             }
         };
         mapActions.Items.Add("Recarregar mapa", null, async (_, _) => await mapPane.OpenAsync(true));

@@ -2033,10 +2033,10 @@ public sealed partial class MapPane : UserControl
         SetCityAccess(["154/1073", "jp/1066"]);
         transport.MapLinked = false;
         var appHandoffsBeforeAccess = transport.AppMapTicketRequests;
-        var persistentCity = browser.CoreWebView2.CookieManager.CreateCookie(
+        var persistentCookie = browser.CoreWebView2.CookieManager.CreateCookie(
             "city-owner-fixture", "synthetic", "drametor.zalrivex.com.br", "/");
-        persistentCity.Expires = DateTime.UtcNow.AddHours(1);
-        browser.CoreWebView2.CookieManager.AddOrUpdateCookie(persistentCity);
+        persistentCookie.Expires = DateTime.UtcNow.AddHours(1);
+        browser.CoreWebView2.CookieManager.AddOrUpdateCookie(persistentCookie);
         foreach (var city in new[] {
             MapCentral.JoaoPessoa, MapCentral.JaraguaDoSul, MapCentral.JoaoPessoa, MapCentral.JaraguaDoSul })
         {

@@ -151,7 +151,7 @@ public sealed class ServerAlertsDialog : Form
             .ThenByDescending(alert => alert.FirstSeenUtc))
         {
             var index = alerts.Rows.Add(alert.CityName, alert.Title, alert.Description, When(alert.FirstSeenUtc),
-                alert.AcknowledgedAtUtc is { } seen ? When(seen) : "Não");
+                alert.AcknowledgedAtUtc is { } acknowledged ? When(acknowledged) : "Não");
             var row = alerts.Rows[index];
             row.Tag = alert;
             row.Cells[2].ToolTipText = alert.Description;
