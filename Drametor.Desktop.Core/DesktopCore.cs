@@ -1,10 +1,7 @@
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using Drametor.Navigation;
 
