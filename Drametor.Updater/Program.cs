@@ -1,5 +1,3 @@
-using Drametor.Updates;
-
 namespace Drametor.Updater;
 
 static class Program

@@ -1,5 +1,4 @@
 using Drametor.Updates;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.IO;

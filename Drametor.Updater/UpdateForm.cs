@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using Drametor.Updates;
 
@@ -247,8 +246,8 @@ sealed class UpdateForm : Form
             if (RunningApp()) throw new InvalidOperationException("O DRAMETOR ainda está aberto. Saia normalmente e tente outra vez.");
             Directory.CreateDirectory(Path.GetDirectoryName(Package.InstallRoot)!);
             Package.Recover(Package.InstallRoot);
-            var version = InstalledApp.VersionFile(Package.InstallRoot);
-            if (File.Exists(version) && !release.IsNewerThan(AssemblyName.GetAssemblyName(version).Version))
+            var versionFile = InstalledApp.VersionFile(Package.InstallRoot);
+            if (File.Exists(versionFile) && !release.IsNewerThan(AssemblyName.GetAssemblyName(versionFile).Version))
                 throw new InvalidOperationException("O DRAMETOR já está nesta versão ou em uma versão mais recente.");
             Package.Swap(candidate, Package.InstallRoot);
         }
