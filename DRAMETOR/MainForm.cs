@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
-using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using System.Text.Json;
-using Drametor.Navigation;
 using Drametor.Updates;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
