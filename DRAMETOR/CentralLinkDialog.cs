@@ -5,7 +5,7 @@ internal sealed class CentralLinkDialog : Form
     private readonly ApiClient api;
     private readonly string? target;
     private readonly Action expired;
-    private readonly System.Threading.CancellationToken token;
+    private readonly CancellationToken token;
     private ApiClient.CentralLinkStatus? status;
     private bool busy, sizing;
     public string? NextUsername { get; private set; }
@@ -18,7 +18,7 @@ internal sealed class CentralLinkDialog : Form
     private readonly TableLayoutPanel centralPasswordRow = Section("centralPasswordRow", false);
     private readonly ErrorProvider errors = new() { BlinkStyle = ErrorBlinkStyle.NeverBlink };
     private readonly List<CheckBox> passwordToggles = [];
-    public CentralLinkDialog(ApiClient api, string? target, Action expired, System.Threading.CancellationToken token)
+    public CentralLinkDialog(ApiClient api, string? target, Action expired, CancellationToken token)
     {
         (this.api, this.target, this.expired, this.token) = (api, target, expired, token);
         Text = "Vínculo com a Central"; Name = "centralLinkDialog"; Font = new("Segoe UI", 10); BackColor = Color.White;
@@ -180,7 +180,7 @@ internal sealed class CentralLinkDialog : Form
         heading.Text = target is not null ? $"Vínculo de {status.Username}" : (linked ? "Conta vinculada à Central" : "Vincular minha conta");
         FitText(Controls[0]);
     }
-    async System.Threading.Tasks.Task<bool> LoadAsync()
+    async Task<bool> LoadAsync()
     {
         Busy(true); errors.Clear(); result.Text = ""; result.Visible = false; status = null;
         try
@@ -213,7 +213,7 @@ internal sealed class CentralLinkDialog : Form
         }
         FitText(Controls[0]);
     }
-    async System.Threading.Tasks.Task SaveAsync(bool deleting)
+    async Task SaveAsync(bool deleting)
     {
         if (busy || status is null) return;
         errors.Clear();

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using Drametor.Navigation;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -64,7 +65,7 @@ public sealed partial class MapPane : UserControl
     private bool ownerStoreBlocked;
     private string previewFailure = "none";
     private string previewStage = "not-started";
-    private Drametor.Navigation.EquipmentTarget? equipmentTarget;
+    private EquipmentTarget? equipmentTarget;
     private string[]? allowedCities;
     private ulong? loadingNavigationId;
     private readonly List<string> previewAccessCompletions = [];
@@ -147,15 +148,15 @@ public sealed partial class MapPane : UserControl
             : "Nenhuma Central está disponível para as cidades liberadas à sua conta. Procure o administrador.");
     }
 
-    public async Task OpenEquipmentAsync(Drametor.Navigation.EquipmentTarget target)
+    public async Task OpenEquipmentAsync(EquipmentTarget target)
     {
-        var valid = Drametor.Navigation.EquipmentTarget.Create(target.City, target.Category, target.DeviceId);
+        var valid = EquipmentTarget.Create(target.City, target.Category, target.DeviceId);
         if (valid is null || closing || account is null)
         {
             return;
         }
         var choice = MapAccess.Choices.FirstOrDefault(c =>
-            c.Port == Drametor.Navigation.EquipmentTarget.Cities[valid.City]);
+            c.Port == EquipmentTarget.Cities[valid.City]);
         if (choice is null || !CanAccessCentral(choice.Value))
         {
             return;
@@ -377,7 +378,7 @@ public sealed partial class MapPane : UserControl
             if (!nativeHandoff && equipmentTarget is { } focus)
             {
                 equipmentTarget = null;
-                if (Drametor.Navigation.EquipmentTarget.Cities[focus.City]
+                if (EquipmentTarget.Cities[focus.City]
                     == MapAccess.Choices.First(c => c.Value == SelectedCentral).Port)
                 {
                     var onMap = MapAccess.AllowsNavigation(core.Source, SelectedCentral)
@@ -385,7 +386,7 @@ public sealed partial class MapPane : UserControl
                         && loaded.AbsolutePath.Equals("/DRAMETOR/MapaV5.aspx", StringComparison.OrdinalIgnoreCase);
                     core.Navigate(onMap
                         ? "https://drametor.zalrivex.com.br:"
-                            + Drametor.Navigation.EquipmentTarget.Cities[focus.City]
+                            + EquipmentTarget.Cities[focus.City]
                             + "/DRAMETOR/MapaV5.aspx"
                             + "#" + focus.Fragment
                         : focus.GatewayUrl);
@@ -1498,7 +1499,7 @@ public sealed partial class MapPane : UserControl
 
     private async Task<bool> SendNativeAccessAsync(
         CoreWebView2 core, long openGeneration, string owner, string destination,
-        Drametor.Navigation.EquipmentTarget? focus = null)
+        EquipmentTarget? focus = null)
     {
         if (LoginApi is null || !Current(openGeneration, owner) || !IsActivePage(core))
         {
@@ -1981,7 +1982,7 @@ public sealed partial class MapPane : UserControl
             "document.querySelector('#fixture-state').value='program-map-kept'");
         var programDocumentsBeforeFocus = previewDocuments;
         var ticketsBeforeFocus = transport.MapTicketRequests;
-        await OpenEquipmentAsync(Drametor.Navigation.EquipmentTarget.Create("154/1073", "camera", "57"));
+        await OpenEquipmentAsync(EquipmentTarget.Create("154/1073", "camera", "57"));
         await WaitForLoadingPreviewAsync(() =>
             unlinkedCore.Source.Contains("#v=1&cidade=154%2F1073", StringComparison.Ordinal));
         RequireLoading(previewDocuments == programDocumentsBeforeFocus
