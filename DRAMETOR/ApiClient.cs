@@ -192,8 +192,7 @@ public sealed class ApiClient : IDisposable
       {
         using var document = JsonDocument.Parse(
           await response.Content.ReadAsByteArrayAsync(token));
-        var cause = document.RootElement;
-        if (cause.TryGetProperty("code", out var code) &&
+        if (document.RootElement.TryGetProperty("code", out var code) &&
             code.GetString() == "native_reconnect_required")
         {
           throw new DrametorApiException(

@@ -62,8 +62,7 @@ public static class EquipeAccess
     public static string? CanonicalEntry(string? value, MapCentral central)
     {
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri)) return null;
-        var host = uri.Host;
-        bool allowedHost = uri.Scheme == "https" && uri.Port == 443 && uri.UserInfo.Length == 0 && host is "203.0.113.21" or "equipe.servicos.example";
+        bool allowedHost = uri.Scheme == "https" && uri.Port == 443 && uri.UserInfo.Length == 0 && uri.Host is "203.0.113.21" or "equipe.servicos.example";
         if (!allowedHost) return null;
         var canonical = Origin + uri.PathAndQuery + uri.Fragment;
         return AllowsEntry(canonical, central) ? canonical : null;
@@ -84,8 +83,7 @@ public static class EquipeAccess
             catch (UriFormatException) { return false; }
         }
         if (parameters.GetValueOrDefault("origem") != "154") return false;
-        var muni = parameters.GetValueOrDefault("prefeitura");
-        if (muni != MapAccess.Choices.First(c => c.Value == central).Municipality.ToString(CultureInfo.InvariantCulture)) return false;
+        if (parameters.GetValueOrDefault("prefeitura") != MapAccess.Choices.First(c => c.Value == central).Municipality.ToString(CultureInfo.InvariantCulture)) return false;
         return Regex.IsMatch(parameters.GetValueOrDefault("controlador", ""), @"\A[A-Za-z0-9][A-Za-z0-9_.:-]{0,63}\z", RegexOptions.CultureInvariant);
     }
 }

@@ -158,9 +158,9 @@ sealed class UpdateForm : Form
             Release release;
             using (var transport = new Transport())
                 release = await InstallationRelease.ResolveAsync(releaseJson, transport.CheckAsync, stop.Token);
-            var current = InstalledApp.VersionFile(Package.InstallRoot);
-            if (File.Exists(current)
-                && !release.IsNewerThan(AssemblyName.GetAssemblyName(current).Version))
+            var versionFile = InstalledApp.VersionFile(Package.InstallRoot);
+            if (File.Exists(versionFile)
+                && !release.IsNewerThan(AssemblyName.GetAssemblyName(versionFile).Version))
                 throw new InvalidOperationException("Este computador já está nesta versão ou em uma versão mais recente.");
 
             detail.Text = "Conferindo o pacote e preparando a instalação…";
