@@ -582,7 +582,7 @@ public sealed class MainForm : DpiForm
             storage.Write("state", state);
         }
         recent.Items.Clear();
-        recent.Items.AddRange([.. state.Recent.AsEnumerable().Reverse().Cast<object>()]);
+        recent.Items.AddRange([.. state.Recent.AsEnumerable().Reverse()]);
         SetStatus(feed.OriginStatus switch
         {
             "sem_cidades" => "Nenhuma cidade selecionada. Escolha suas cidades em Notificações.",
