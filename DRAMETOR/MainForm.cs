@@ -904,8 +904,7 @@ public sealed class MainForm : DpiForm
                 Capture(dialog, "windows-create-user.png");
                 dialog.Close();
             }
-            var users = await api.UsersAsync();
-            var synthetic = users.Single(user => user.Username == "operador-demo");
+            var synthetic = (await api.UsersAsync()).Single(user => user.Username == "operador-demo");
             using (var dialog = new TeamUserDialog(api, catalog.Cities, synthetic, () => { }, CancellationToken.None))
             {
                 dialog.Opacity = 0;
@@ -1229,7 +1228,7 @@ public sealed class MainForm : DpiForm
         var restored = session;
         var generation = api.SessionGeneration;
         var sessionPath = Path.Combine(Path.GetTempPath(), "Zalrivex", "DrametorWindowsPreview", Environment.ProcessId.ToString(), "session.dat");
-        var sessionBytes = SHA256.HashData(File.ReadAllBytes(sessionPath));
+        var sessionHash = SHA256.HashData(File.ReadAllBytes(sessionPath));
         var sessionWritten = File.GetLastWriteTimeUtc(sessionPath);
         UpdateAccount();
         await PollAsync();
@@ -1252,7 +1251,7 @@ public sealed class MainForm : DpiForm
         Check(CurrentSession(restored, generation) && api.PreviewTransport.StartupLoginRequests == 0
             && api.PreviewTransport.StartupUnexpectedRequests == 0 && api.PreviewTransport.StartupAccountRequests == 2
             && api.PreviewTransport.StartupFeedRequests == 2, "recovery uses two polls and no enrollment");
-        Check(sessionBytes.SequenceEqual(SHA256.HashData(File.ReadAllBytes(sessionPath))) && sessionWritten == File.GetLastWriteTimeUtc(sessionPath),
+        Check(sessionHash.SequenceEqual(SHA256.HashData(File.ReadAllBytes(sessionPath))) && sessionWritten == File.GetLastWriteTimeUtc(sessionPath),
             "restored DPAPI session file never rewritten");
         Check(state.Pending.Count == 0 && state.RecentNotices.Count == 0, "no notification publication requested");
         foreach (var readFeed in new[] { false, true })
@@ -1277,7 +1276,7 @@ public sealed class MainForm : DpiForm
             Check(authRequired, "identity 401 requires authentication instead of granting access");
         }
         var probe = await mapPane.ValidateStartupPreviewAsync();
-        Check(CurrentSession(restored, generation) && SHA256.HashData(File.ReadAllBytes(sessionPath)).SequenceEqual(sessionBytes),
+        Check(CurrentSession(restored, generation) && SHA256.HashData(File.ReadAllBytes(sessionPath)).SequenceEqual(sessionHash),
             "WebView retry preserves app session");
         await File.WriteAllTextAsync(Path.Combine(folder, "startup-preview.json"), JsonSerializer.Serialize(new
         {
