@@ -58,12 +58,12 @@ internal sealed class UninstallForm : Form
     }
 
     /// <summary>
-    ///     Waits for the updater, makes sure no installed DRAMETOR instance is running
+    ///     Waits for the caller, makes sure no installed DRAMETOR instance is running
     ///     and deletes the installation, autostart entry, URI scheme and shortcuts.
     /// </summary>
     /// <param name="args">The helper, caller process ID and start time.</param>
     /// <exception cref="InvalidDataException">The handoff arguments or caller process do not match.</exception>
-    /// <exception cref="IOException">Waiting for the updater timed out or DRAMETOR is still running.</exception>
+    /// <exception cref="IOException">Waiting for the caller timed out or DRAMETOR is still running.</exception>
     private static void Remove(string[] args)
     {
         if (args.Length != 3 || !int.TryParse(args[1], out var processId) ||
@@ -77,17 +77,17 @@ internal sealed class UninstallForm : Form
         Package.RequireExternalUpdater(executable);
         try
         {
-            using var updater = Process.GetProcessById(processId);
-            if (updater.StartTime.ToUniversalTime().Ticks != processStartTime ||
-                updater.SessionId != Process.GetCurrentProcess().SessionId ||
-                !InstalledApp.IsInstalledExecutable(updater.MainModule?.FileName))
+            using var caller = Process.GetProcessById(processId);
+            if (caller.StartTime.ToUniversalTime().Ticks != processStartTime ||
+                caller.SessionId != Process.GetCurrentProcess().SessionId ||
+                !InstalledApp.IsInstalledExecutable(caller.MainModule?.FileName))
                 throw new InvalidDataException();
 
-            if (!updater.WaitForExit(120_000)) throw new IOException();
+            if (!caller.WaitForExit(120_000)) throw new IOException();
         }
         catch (ArgumentException)
         {
-            /* The updater process has already ended. */
+            /* The caller process has already ended. */
         }
 
         /* Uninstall is rare. Queue behind any update launcher instead of
